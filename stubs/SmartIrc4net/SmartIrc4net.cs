@@ -27,7 +27,7 @@ public class IrcEventArgs : EventArgs
     public IrcMessageData Data;
 }
 
-public class InviteEventArgs : IrcEventArgs
+public class InviteEventArgs : EventArgs
 {
     public string Channel;
 }
@@ -119,6 +119,8 @@ public class IrcClient
         }
 
         // [:prefix] command params... [:trailing]
+        IrcMessageData data = new IrcMessageData();
+        data.RawMessage = line;
         string prefix = "";
         if (line.StartsWith(":")) {
             int space = line.IndexOf(' ');
@@ -131,8 +133,6 @@ public class IrcClient
             args.Add(line.Substring(colon + 2));
         }
 
-        IrcMessageData data = new IrcMessageData();
-        data.RawMessage = (prefix == "" ? "" : ":" + prefix + " ") + line;
         data.Nick = prefix.Split('!')[0];
         data.Message = args[args.Count - 1];
         IrcEventArgs e = new IrcEventArgs();
@@ -157,7 +157,6 @@ public class IrcClient
             case "INVITE":
                 if (OnInvite != null) {
                     InviteEventArgs invite = new InviteEventArgs();
-                    invite.Data = data;
                     invite.Channel = data.Message;
                     OnInvite(this, invite);
                 }
