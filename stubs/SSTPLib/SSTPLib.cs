@@ -39,11 +39,11 @@ public class FMO
         if (!create && (!File.Exists(path) || new FileInfo(path).Length < Size)) {
             return false;
         }
-        if (create && fs == null) {
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => File.Delete(path);
-        }
         if (fs == null) {
             fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            if (create) {
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => File.Delete(path);
+            }
         }
         try {
             fs.Lock(0, Size);
