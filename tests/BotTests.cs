@@ -19,7 +19,7 @@ namespace denpaircbot.Tests
                 user.Say("#opts", "毒電波：random=30");
                 user.Assert("ランダムトーク率を１分あたり30％にしました");
                 user.Say("#opts", "毒電波：close");
-                Assert.True(bot.Process.WaitForExit(30000));
+                Assert.True(bot.Process.WaitForExit(5000));
                 Assert.True(Bot.Until(() => !Bot.Running(bot.Dir), 10), "the talker is still running");
                 Assert.Contains("<randomtalk>30</randomtalk>", bot.SavedOption);
                 Assert.Contains("<nick>dokudenpa</nick>", bot.SavedOption);
@@ -68,7 +68,7 @@ namespace denpaircbot.Tests
             using (Bot bot = new Bot(Bot.Option("#broken", "", ((IPEndPoint)server.LocalEndpoint).Port)))
             {
                 server.AcceptTcpClient().Close();
-                Assert.True(bot.Process.WaitForExit(30000));
+                Assert.True(bot.Process.WaitForExit(5000));
             }
             server.Stop();
         }
@@ -82,9 +82,9 @@ namespace denpaircbot.Tests
                 user.Assert(Joined);
                 user.Say("#learn", "毒電波：");
                 user.Assert("PRIVMSG #learn :\u0001ACTION エラー>");
-                user.Say("#learn", "hello world");
+                user.Say("#learn", "hello: world");
                 user.Say("#learn", "毒電波：");
-                user.Assert("PRIVMSG #learn :\u0001ACTION hello world\u0001");
+                user.Assert("PRIVMSG #learn :\u0001ACTION hello: world\u0001");
 
                 user.Say("#learn", "毒電波：hannou=100");
                 user.Assert("反応トーク率を１回あたり100％にしました");

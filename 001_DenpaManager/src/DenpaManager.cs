@@ -23,6 +23,7 @@ public class DenpaManager
             // This waits for the program's message loop before looking up the block. Any failure
             // is wrapped with its cause.
             dp.WaitForInputIdle();
+            dp.Dispose();
         }
         catch(Exception e) {
             throw new ApplicationException("毒電波の起動に失敗しました：" + e.Message, e);

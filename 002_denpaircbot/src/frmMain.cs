@@ -79,7 +79,7 @@ namespace denpaircbot
         {
             if (this.InvokeRequired)
             {
-                this.Invoke(outdel, new object[] { text });
+                this.BeginInvoke(outdel, new object[] { text });
                 return;
             }
 
@@ -162,6 +162,7 @@ namespace denpaircbot
             {
                 _output("サーバ接続失敗：" + ex.Message);
                 Exit();
+                return;
             }
 
             try
@@ -307,7 +308,7 @@ namespace denpaircbot
             for (int i = 0; i < li.Length; i++)
             {
                 string str = li[i];
-                string[] sip = str.Split(new char[] { ':' });
+                string[] sip = str.Split(new char[] { ':' }, 2);
                 if (sip.Length == 2)
                 {
                     string key = sip[0];
@@ -374,7 +375,7 @@ namespace denpaircbot
         {
             if (this.InvokeRequired)
             {
-                this.Invoke(closedel);
+                this.BeginInvoke(closedel);
                 return;
             }
 

@@ -144,7 +144,7 @@ public static class DSSTPSender
             while (true) {
                 IntPtr sender;
                 byte[] data;
-                using (TcpClient client = listener.AcceptTcpClient()) {
+                using (TcpClient client = listener.EndAcceptTcpClient(listener.BeginAcceptTcpClient(null, null))) {
                     try {
                         BinaryReader reader = new BinaryReader(client.GetStream());
                         sender = new IntPtr(reader.ReadInt64());
