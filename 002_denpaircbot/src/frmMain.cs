@@ -77,7 +77,8 @@ namespace denpaircbot
 
         private void _output(string text)
         {
-            if (this.InvokeRequired)
+            // MonoではLoad中にInvokeRequiredがまだfalseなので、ワーカスレッドからも呼び出しを回す
+            if (this.InvokeRequired || Thread.CurrentThread == _mainThread)
             {
                 this.BeginInvoke(outdel, new object[] { text });
                 return;
