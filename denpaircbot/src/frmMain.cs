@@ -20,7 +20,7 @@ namespace denpaircbot
         public Thread _mainThread;
         private OutPutDelegate outdel;
         private CloseDelegate closedel;
-        private IntPtr _mainHwnd = IntPtr.Zero;
+        private IntPtr _denpaHwnd = IntPtr.Zero;
 
         private IntPtr thisHandle;
 
@@ -100,7 +100,7 @@ namespace denpaircbot
             tmrRandomTalk.Stop();
 
             _output("毒電波に終了コマンドを送信中...");
-            if (_mainHwnd != IntPtr.Zero)
+            if (_denpaHwnd != IntPtr.Zero)
                 _SendCommand("close");
 
             _output("メインスレッド終了待ち...");
@@ -124,7 +124,7 @@ namespace denpaircbot
             _output("毒電波を起動します...");
             try
             {
-                _mainHwnd = DenpaManager.DenpaManager.KickDenpa(Application.StartupPath + "\\dokudenpa.exe",opt.dokudenpaid);
+                _denpaHwnd = DenpaManager.DenpaManager.KickDenpa(Application.StartupPath + "\\dokudenpa.exe",opt.dokudenpaid);
             }
             catch (ApplicationException ex)
             {
@@ -260,7 +260,7 @@ namespace denpaircbot
 
         private void _SendCommand(string text)
         {
-			DenpaManager.DenpaManager.SendCommand(_mainHwnd,thisHandle,text);
+			DenpaManager.DenpaManager.SendCommand(_denpaHwnd,thisHandle,text);
 		}
 
 
