@@ -1,7 +1,6 @@
 namespace DenpaManager {
 using System;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 
 using SSTPLib;
@@ -106,8 +105,7 @@ public class DenpaManager
         // The references carry the sender's handle first, then the command text.
         s.References = new string[]{((int)myHwnd).ToString(), text};
 
-        byte[] s2 = s.GetRequest();
-        DSSTPSender.SendWMCopyData(denpaHwnd, myHwnd, s2, 3000);
+        DSSTPSender.SendWMCopyData(denpaHwnd, myHwnd, s.GetRequest(), 3000);
     }
 }
 }

@@ -281,15 +281,12 @@ namespace denpaircbot
 		{
 			if( m.Msg == WM_COPYDATA )
 			{
-                COPYDATASTRUCT cd;
-                cd = new COPYDATASTRUCT();
-                cd = (COPYDATASTRUCT)Marshal.PtrToStructure( m.LParam , typeof( COPYDATASTRUCT ) );
+                COPYDATASTRUCT cd = (COPYDATASTRUCT)Marshal.PtrToStructure( m.LParam , typeof( COPYDATASTRUCT ) );
                 if( cd.cbData > 0 )
 				{
                     byte[] data = new byte[cd.cbData];
                     Marshal.Copy( cd.lpData , data , 0 , cd.cbData );
-                    Encoding ascii = Encoding.UTF8;
-                    string text = ascii.GetString( data );
+                    string text = Encoding.UTF8.GetString( data );
 
 					if(text.StartsWith("NOTIFY"))
 						OnNOTIFYReceived(text);
@@ -302,8 +299,7 @@ namespace denpaircbot
         private void OnNOTIFYReceived(string text)
         {
             text = text.Replace("\r\n", "\n");
-            string tmp = text;
-            string[] li = tmp.Split(new char[] { '\n' });
+            string[] li = text.Split(new char[] { '\n' });
             Dictionary<string, string> di = new Dictionary<string, string>();
 
             for (int i = 0; i < li.Length; i++)
@@ -323,7 +319,7 @@ namespace denpaircbot
             {
                 return;
             }
-            ev = di["Event"].ToString();
+            ev = di["Event"];
 
             switch (ev)
             {
