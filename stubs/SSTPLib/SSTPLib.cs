@@ -144,6 +144,7 @@ public static class DSSTPSender
             while (true) {
                 IntPtr sender;
                 byte[] data;
+                // Not AcceptTcpClient: under Mono a thread blocked in it can hold up the process's exit.
                 using (TcpClient client = listener.EndAcceptTcpClient(listener.BeginAcceptTcpClient(null, null))) {
                     try {
                         BinaryReader reader = new BinaryReader(client.GetStream());
